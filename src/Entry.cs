@@ -365,3 +365,40 @@ internal sealed class Service : IDisposable
         }
     }
 }
+
+/// <summary>
+/// Starts the program once per machine session. A second start only signals Activate, which the
+/// first window's watcher thread waits on, and exits.
+/// </summary>
+internal static class Entry
+{
+    /// <summary>
+    /// The folder the program runs from, where Launcher.exe, version.txt and webui lie.
+    /// </summary>
+    public static string Root = AppDomain.CurrentDomain.BaseDirectory;
+    static bool first;
+    public static readonly System.Threading.EventWaitHandle Activate = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, "Launcher.Activate", out first);
+    /// <summary>
+    /// The WebView2 package lays its loader out under runtimes\win-x64, win-x86 or win-arm64\native.
+    /// </summary>
+    public static string Lib
+    {
+        get
+        {
+            Architecture arch = RuntimeInformation.ProcessArchitecture;
+            return Path.Combine(Root, "runtimes", arch == Architecture.Arm64 ? "win-arm64" : arch == Architecture.X86 ? "win-x86" : "win-x64", "native");
+        }
+    }
+    [STAThread]
+    static void Main()
+    {
+        if (!first)
+        {
+            Activate.Set();
+            return;
+        }
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new Shell());
+    }
+}
