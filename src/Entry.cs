@@ -44,7 +44,7 @@ internal sealed class Splash : Control
         SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         // A missing or unreadable embedded image leaves mascot null, and OnPaint then skips
         // drawing it.
-        try { using (Stream s = typeof(Splash).Assembly.GetManifestResourceStream("splash-mascot.png")) { if (s != null) mascot = Image.FromStream(s); } }
+        try { using (Stream s = typeof(Splash).Assembly.GetManifestResourceStream("splash-mascot.png")) { if (s != null) using (Image i = Image.FromStream(s)) mascot = new Bitmap(i); } }
         catch { }
         // The regex drops a trailing ".0" only from a three-part version, so "1.2.0" becomes
         // "v1.2" and "1.2.3" stays "v1.2.3". If the lookup throws, the version label stays empty.

@@ -223,7 +223,7 @@ sealed class Shell : Form {
         // fullscreen ones.
         if (on == full) return;
         if (on) {
-            oldBorder = FormBorderStyle; oldState = WindowState; oldBounds = Bounds;
+            oldBorder = FormBorderStyle; oldState = WindowState; oldBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds_();
             full = true;
             WindowState = FormWindowState.Normal;             // 无边框留着最大化会盖住任务栏之外的地方
             FormBorderStyle = FormBorderStyle.None;
