@@ -32,7 +32,7 @@ internal sealed class Splash : Control
 {
     private readonly Image mascot;
     private readonly string version;
-    private bool long_;
+    private bool longNote;
     private bool error;
     private string note = "正在启动工作台…";
     /// <summary>
@@ -52,14 +52,14 @@ internal sealed class Splash : Control
         catch { version = ""; }
     }
     /// <summary>
-    /// This can be called from any status update. Setting long_ switches OnPaint to the wrapped
+    /// This can be called from any status update. Setting longNote switches OnPaint to the wrapped
     /// layout for good, and Invalidate queues a repaint.
     /// </summary>
     public void Say(string text, bool isError)
     {
         note = text ?? "";
         error = isError;
-        long_ = true;
+        longNote = true;
         Invalidate();
     }
     /// <summary>
@@ -117,21 +117,20 @@ internal sealed class Splash : Control
         Glow(g, cx, cy - 60 * d, 260 * d, Color.FromArgb(130, 118, 62, 190));
         if (mascot != null)
         {
-            float mdW = 150 * d;
-            float psUnit = mdW / MascotBody;
+            float pixelScale = 150 * d / MascotBody;
             // At d=1, a 720-pixel-wide image is drawn 720*150/360 = 300 pixels wide.
-            float sz = mascot.Width * psUnit, mts = mascot.Height * psUnit;
-            g.DrawImage(mascot, cx - sz / 2, cy - 92 * d - mts / 2, sz, mts);
+            float mascotWidth = mascot.Width * pixelScale, mascotHeight = mascot.Height * pixelScale;
+            g.DrawImage(mascot, cx - mascotWidth / 2, cy - 92 * d - mascotHeight / 2, mascotWidth, mascotHeight);
         }
-        using (StringFormat const_ = StringFormat.GenericTypographic)
+        using (StringFormat typographic = StringFormat.GenericTypographic)
         using (StringFormat centerAlign = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
         {
             using (Font f1 = F("Segoe UI Semibold", 38 * d, FontStyle.Regular), f2 = F("Segoe UI Light", 22 * d, FontStyle.Regular))
             {
                 // The 4000-pixel layout width effectively stops wrapping, so these measurements
                 // give single-line widths for centring.
-                SizeF s1 = g.MeasureString("H3-tela", f1, 4000, const_);
-                SizeF s2 = g.MeasureString("Studio", f2, 4000, const_);
+                SizeF s1 = g.MeasureString("H3-tela", f1, 4000, typographic);
+                SizeF s2 = g.MeasureString("Studio", f2, 4000, typographic);
                 // Centres the two title words and the gap between them as one group around cx.
                 float gap = 10 * d, left = cx - (s1.Width + gap + s2.Width) / 2f;
                 float baseY = cy + 50 * d;
@@ -141,22 +140,22 @@ internal sealed class Splash : Control
                 float a2 = f2.Size * f2.FontFamily.GetCellAscent(f2.Style) / f2.FontFamily.GetEmHeight(f2.Style);
                 using (System.Drawing.Drawing2D.LinearGradientBrush b = new System.Drawing.Drawing2D.LinearGradientBrush(
                     new RectangleF(left - 1f, baseY - a1, s1.Width + 2, s1.Height), Color.White, Color.FromArgb(196, 160, 255), 0f))
-                    g.DrawString("H3-tela", f1, b, left, baseY - a1, const_);
+                    g.DrawString("H3-tela", f1, b, left, baseY - a1, typographic);
                 using (SolidBrush b = new SolidBrush(Color.FromArgb(150, 132, 190)))
-                    g.DrawString("Studio", f2, b, left + s1.Width + gap, baseY - a2, const_);
+                    g.DrawString("Studio", f2, b, left + s1.Width + gap, baseY - a2, typographic);
             }
             using (Font f3 = F("Microsoft YaHei UI", 12 * d, FontStyle.Regular))
             using (SolidBrush b = new SolidBrush(Color.FromArgb(190, 170, 228)))
                 g.DrawString("示  例  坊", f3, b, cx, cy + 82 * d, centerAlign);
-            if (long_)
+            if (longNote)
                 using (Font f3 = F("Microsoft YaHei UI", 13 * d, FontStyle.Regular))
                 using (SolidBrush b = new SolidBrush(error ? Color.FromArgb(255, 190, 170) : Color.FromArgb(200, 188, 228)))
                 using (StringFormat wrap = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near })
                 {
                     // The width is capped at 980*d and also kept 40 pixels in from each side; the
                     // height never drops below 20.
-                    float wdt = Math.Min(w - 80, 980 * d);
-                    g.DrawString(note, f3, b, new RectangleF(cx - wdt / 2, cy + 118 * d, wdt, Math.Max(20, h - (cy + 118 * d) - 24)), wrap);
+                    float noteWidth = Math.Min(w - 80, 980 * d);
+                    g.DrawString(note, f3, b, new RectangleF(cx - noteWidth / 2, cy + 118 * d, noteWidth, Math.Max(20, h - (cy + 118 * d) - 24)), wrap);
                 }
             else
                 using (Font f3 = F("Microsoft YaHei UI", 12 * d, FontStyle.Regular))
