@@ -191,11 +191,11 @@ internal sealed class Service : IDisposable
     [DllImport("kernel32.dll")]
     static extern bool CloseHandle(IntPtr handle);
     [StructLayout(LayoutKind.Sequential)]
-    struct Basic { public long a, b; public uint flags; public UIntPtr c, d; public uint e; public UIntPtr f; public uint g, h; };
+    struct Basic { public long perProcessUserTimeLimit, perJobUserTimeLimit; public uint flags; public UIntPtr minimumWorkingSetSize, maximumWorkingSetSize; public uint activeProcessLimit; public UIntPtr affinity; public uint priorityClass, schedulingClass; }
     [StructLayout(LayoutKind.Sequential)]
-    struct Counters { public ulong a, b, c, d, e, f; };
+    struct Counters { public ulong readOperationCount, writeOperationCount, otherOperationCount, readTransferCount, writeTransferCount, otherTransferCount; }
     [StructLayout(LayoutKind.Sequential)]
-    struct Extended { public Basic basic; public Counters io; public UIntPtr a, b, c, d; };
+    struct Extended { public Basic basic; public Counters io; public UIntPtr processMemoryLimit, jobMemoryLimit, peakProcessMemoryUsed, peakJobMemoryUsed; }
 
     /// <summary>
     /// The default port is used when settings.json is missing, unreadable or has no webui_port key.
@@ -292,18 +292,15 @@ internal sealed class Service : IDisposable
         Child.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) Write(e.Data); };
         Child.BeginOutputReadLine();
         Child.BeginErrorReadLine();
-        Extended info;
-        int length;
-        IntPtr buffer;
         // Any failure while setting up the job is swallowed, and the child keeps running outside a
         // job.
         try
         {
             job = CreateJobObject(IntPtr.Zero, null);
-            info = new Extended();
+            Extended info = new Extended();
             info.basic.flags = 0x2800; // kill on job close + breakaway allowed
-            length = Marshal.SizeOf(typeof(Extended));
-            buffer = Marshal.AllocHGlobal(length);
+            int length = Marshal.SizeOf(typeof(Extended));
+            IntPtr buffer = Marshal.AllocHGlobal(length);
             try
             {
                 // The struct is copied into unmanaged memory for the call, and the buffer is freed
