@@ -109,13 +109,11 @@ sealed class Shell : Form {
             if (full) return;  // 全屏是壳造的局促窗口，大小位置都不该记下来
             // When maximized or minimized, RestoreBounds gives the normal-state rectangle, so a
             // real size is stored rather than the maximized one.
-            Rectangle r = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds_();
+            Rectangle r = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             // The keys written here are the ones LoadBounds reads back.
             UpdateCore.AtomicText(boundsFile, UpdateCore.Json().Serialize(new { x = r.X, y = r.Y, w = r.Width, h = r.Height, max = WindowState == FormWindowState.Maximized }));
         } catch { }
     }
-
-    Rectangle RestoreBounds_() { return RestoreBounds; }
 
     async Task Boot() {
         try {
@@ -223,7 +221,7 @@ sealed class Shell : Form {
         // fullscreen ones.
         if (on == full) return;
         if (on) {
-            oldBorder = FormBorderStyle; oldState = WindowState; oldBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds_();
+            oldBorder = FormBorderStyle; oldState = WindowState; oldBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             full = true;
             WindowState = FormWindowState.Normal;             // 无边框留着最大化会盖住任务栏之外的地方
             FormBorderStyle = FormBorderStyle.None;
