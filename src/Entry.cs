@@ -98,7 +98,7 @@ internal sealed class Splash : Control
     {
         Graphics g = e.Graphics;
         int w = ClientSize.Width, h = ClientSize.Height;
-        g.Clear(Color.FromArgb(9, 7, 15));
+        g.Clear(Shell.Dark);
         // Very small windows keep the background colour only.
         if (w < 10 || h < 10) return;
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;

@@ -26,7 +26,7 @@ sealed class Shell : Form {
     /// <summary>
     /// Used for the form background and as the WebView2 default background.
     /// </summary>
-    static readonly Color Dark = Color.FromArgb(9, 7, 15);
+    internal static readonly Color Dark = Color.FromArgb(9, 7, 15);
     [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
 
     readonly Service service;
